@@ -39,6 +39,7 @@ namespace SerialBootLoader
 
         public void AppendLog(string text)
         {
+            System.IO.File.AppendAllText(System.IO.Path.Combine(Application.StartupPath, "SerialBootLoader.log"), text);
         }
 
         /// <summary>
