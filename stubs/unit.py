@@ -21,12 +21,16 @@ BLOCK_SIZE = 64
 CMD_WRITE, CMD_READ, CMD_ENABLE = 0x01, 0x02, 0x03
 
 
+def checksum(data):
+    chk = 0
+    for b in data:
+        chk ^= b
+    return chk
+
+
 def reply(cmd, status, data=b""):
     body = bytes([len(data) + 1, 0x4D, cmd | 0x80, status]) + data
-    chk = 0
-    for b in body:
-        chk ^= b
-    return b"\xFE" + body + bytes([chk])
+    return b"\xFE" + body + bytes([checksum(body)])
 
 
 class Unit:
@@ -63,10 +67,7 @@ class Unit:
 
     def frame(self, frame):
         cmd, data = frame[3], frame[4:-1]
-        chk = 0
-        for b in frame[1:-1]:
-            chk ^= b
-        if chk != frame[-1]:
+        if checksum(frame[1:-1]) != frame[-1]:
             return reply(cmd, 0x01)
         if cmd == CMD_WRITE:
             self.blocks[(data[0], data[1])] = data
