@@ -23,7 +23,7 @@ namespace SerialBootLoader
 
         private const byte CMD_ADDR_LEN = 0x02; // アドレスの長さ（2byte固定）
         private const byte CMD_SPLITDATASIZE = 0x40;    // 分割サイズ
-        private const int CMD_DATASIZE_MAX = 3947072;
+        private const int CMD_DATASIZE_MAX = 262144;    // 16 page values × 256 addr values × 64-byte blocks
         private const byte CMD_ADDR_INCREMENT = 0x10;   // アドレスインクリメント値
         private const byte CMD_PAGE_MAX = 0xF0;         // ページの最大値
 

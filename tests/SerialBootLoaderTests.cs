@@ -73,7 +73,8 @@ namespace SerialBootLoader.Tests
             var sbl = new SerialBootLoader();
             using (new Timer(_ => sbl.isCancel = true, null, 2000, Timeout.Infinite))
             {
-                Assert.Throws<Exception>(() => sbl.SendWriteCMD(new byte[3947073]));
+                // One byte more than the page and addr bytes reach.
+                Assert.Throws<Exception>(() => sbl.SendWriteCMD(new byte[262145]));
             }
         }
     }
