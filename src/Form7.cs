@@ -176,7 +176,9 @@ namespace SerialBootLoader
                 }
                 catch (Exception ex)
                 {
-
+                    // While the watchdog is not armed, nothing else gives the buttons and the
+                    // port back.
+                    if (!isLoadStart) StopBootLoader();
                 }
 
             }, sendProcessToken.Token);

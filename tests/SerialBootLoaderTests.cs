@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
+using Timer = System.Threading.Timer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -75,6 +79,31 @@ namespace SerialBootLoader.Tests
             {
                 // One byte more than the page and addr bytes reach.
                 Assert.Throws<Exception>(() => sbl.SendWriteCMD(new byte[262145]));
+            }
+        }
+    }
+
+    public class Form7Tests
+    {
+        [Fact]
+        public void UpdateWithAMissingFileGivesTheButtonsAndThePortBack()
+        {
+            using (new StandInUnit("CO"))
+            using (var form = new Form7())
+            {
+                const BindingFlags FIELD = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(Form7).GetField("FileName", FIELD).SetValue(form, "KH_CO_Ver999.bin");
+                ((TextBox)typeof(Form7).GetField("FilePath", FIELD).GetValue(form)).Text = "/nonexistent/KH_CO_Ver999.bin";
+                var button = (Button)typeof(Form7).GetField("LoadButton", FIELD).GetValue(form);
+                // Form7 calls Invoke, which needs the window's handle; DoEvents below runs the calls.
+                form.Handle.ToString();
+                typeof(Form7).GetMethod("LoadButton_Click", FIELD).Invoke(form, new object[] { button, EventArgs.Empty });
+                for (DateTime until = DateTime.Now.AddSeconds(5); !button.Enabled && DateTime.Now < until; Thread.Sleep(10))
+                {
+                    Application.DoEvents();
+                }
+                Assert.True(button.Enabled);
+                Assert.False(((SerialPort)typeof(Form7).GetField("serialPort", FIELD).GetValue(form)).IsOpen);
             }
         }
     }
