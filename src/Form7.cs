@@ -119,7 +119,7 @@ namespace SerialBootLoader
                     this.Invoke(
                         (MethodInvoker) delegate
                         {
-                            progressBar.Value = progressBar.Maximum;
+                            progressBar.Value = progressBar.Minimum;
                         });
                     
                     if (MessageBox.Show(message,"ファームウェアアップデート",

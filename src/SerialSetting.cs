@@ -145,21 +145,27 @@ namespace SerialBootLoader
             ch += CH_OFFSET;
             pan += PAN_OFFSET;
             Connect();
-            Write(SET_COMMAND + "," + ch.ToString() + "," + pan.ToString() + "," + rhythm1.ToString() + "," + rhythm2.ToString() + CRLF_COMMAND);
-            System.Threading.Thread.Sleep(500);
-            // REBOOT is sent only after SET was acknowledged. result is already true at that
-            // point, so the reply to REBOOT does not change the outcome.
-            if (Read() == "ACK\r\n")
+            try
             {
-                result = true;
-                Write(REBOOT_COMMAND + CRLF_COMMAND);
-                System.Threading.Thread.Sleep(200);
+                Write(SET_COMMAND + "," + ch.ToString() + "," + pan.ToString() + "," + rhythm1.ToString() + "," + rhythm2.ToString() + CRLF_COMMAND);
+                System.Threading.Thread.Sleep(500);
+                // REBOOT is sent only after SET was acknowledged. result is already true at that
+                // point, so the reply to REBOOT does not change the outcome.
                 if (Read() == "ACK\r\n")
                 {
                     result = true;
+                    Write(REBOOT_COMMAND + CRLF_COMMAND);
+                    System.Threading.Thread.Sleep(200);
+                    if (Read() == "ACK\r\n")
+                    {
+                        result = true;
+                    }
                 }
             }
-            Close();
+            finally
+            {
+                Close();
+            }
 
             if (!result) throw new Exception("ack");
         }
@@ -172,15 +178,20 @@ namespace SerialBootLoader
             {
                 throw new Exception("ack");
             }
-            Write(GET_COMMAND + CRLF_COMMAND);
-            System.Threading.Thread.Sleep(500);
-            // Splits on space, comma and CR. An empty reply gives an array holding one empty
-            // string.
-            string[] data = Read().Split(new char[] { ' ', ',', '\r' });
+            try
+            {
+                Write(GET_COMMAND + CRLF_COMMAND);
+                System.Threading.Thread.Sleep(500);
+                // Splits on space, comma and CR. An empty reply gives an array holding one empty
+                // string.
+                string[] data = Read().Split(new char[] { ' ', ',', '\r' });
 
-            Close();
-
-            return data;
+                return data;
+            }
+            finally
+            {
+                Close();
+            }
         }
     }
 
@@ -210,13 +221,19 @@ namespace SerialBootLoader
             ch += SerialSetting.CH_OFFSET;
             pan += SerialSetting.PAN_OFFSET;
             Connect();
-            Write(SET_COMMAND + "," + ch.ToString() + "," + pan.ToString() + "," + id.ToString() + CRLF_COMMAND);
-            Thread.Sleep(200);
-            if (Read() == "ACK\r\n")
+            try
             {
-                result = true;
+                Write(SET_COMMAND + "," + ch.ToString() + "," + pan.ToString() + "," + id.ToString() + CRLF_COMMAND);
+                Thread.Sleep(200);
+                if (Read() == "ACK\r\n")
+                {
+                    result = true;
+                }
             }
-            Close();
+            finally
+            {
+                Close();
+            }
 
             if (!result) throw new Exception("ack");
         }
@@ -229,15 +246,21 @@ namespace SerialBootLoader
             string[] data;
 
             if (!Connect()) throw new Exception("connect");
-            Write(GET_COMMAND + CRLF_COMMAND);
-            Thread.Sleep(500);
-            data = Read().Split(new char[] { ' ', ',', '\r' });
-            // The reply is accepted only when its first field echoes GET.
-            if (data[0] == GET_COMMAND)
+            try
             {
-                result = true;
+                Write(GET_COMMAND + CRLF_COMMAND);
+                Thread.Sleep(500);
+                data = Read().Split(new char[] { ' ', ',', '\r' });
+                // The reply is accepted only when its first field echoes GET.
+                if (data[0] == GET_COMMAND)
+                {
+                    result = true;
+                }
             }
-            Close();
+            finally
+            {
+                Close();
+            }
 
             if (!result)
             {
@@ -250,13 +273,19 @@ namespace SerialBootLoader
         {
             bool result = false;
             if (!Connect()) throw new Exception("connect");
-            Write(HIT_COMMAND + CRLF_COMMAND);
-            Thread.Sleep(200);
-            if (Read() == "ACK\r\n")
+            try
             {
-                result = true;
+                Write(HIT_COMMAND + CRLF_COMMAND);
+                Thread.Sleep(200);
+                if (Read() == "ACK\r\n")
+                {
+                    result = true;
+                }
             }
-            Close();
+            finally
+            {
+                Close();
+            }
 
             if (!result) throw new Exception("ack");
         }
