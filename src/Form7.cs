@@ -156,7 +156,7 @@ namespace SerialBootLoader
                     // Discards anything already buffered, so the next Read returns only the reply
                     // to VER.
                     sbl.Read();  // 読み捨て＆ポートが表示されていることをチェックする
-                    sbl.Write("VER\r\n");
+                    sbl.Write(VER_COMMAND + CRLF_COMMAND);
                     Thread.Sleep(100);
                     message = "ファームウェアのアップデートが完了しました\r\n" +
                         "Version : " + sbl.Read() + "\r\n";
@@ -274,7 +274,7 @@ namespace SerialBootLoader
                         serialPort.ReadTimeout = 100;
 
                         // CONNECTコマンド送信でACKが帰ってくる場合は受信機or子機のレシーバ基板に接続している
-                        serialPort.Write("CONNECT\r\n");
+                        serialPort.Write(CONNECT_COMMAND + CRLF_COMMAND);
                         // ReadExisting returns only what has already arrived, so the 200 ms wait
                         // gives the unit time to reply.
                         Thread.Sleep(200);
@@ -287,7 +287,7 @@ namespace SerialBootLoader
                             // string, the loop ends with i equal to RETRY_MAX.
                             for(i=0; i < RETRY_MAX; i++)
                             {
-                                serialPort.Write("VER\r\n");
+                                serialPort.Write(VER_COMMAND + CRLF_COMMAND);
                                 Thread.Sleep(RECV_WAIT);
                                 recvdata = serialPort.ReadExisting();
                                 System.Console.Write(recvdata);
@@ -406,7 +406,7 @@ namespace SerialBootLoader
                         serialPort.ReadTimeout = 100;
 
                         // CONNECTコマンド送信でACKが帰ってくる場合は受信機or子機のレシーバ基板に接続している
-                        serialPort.Write("CONNECT\r\n");
+                        serialPort.Write(CONNECT_COMMAND + CRLF_COMMAND);
                         Thread.Sleep(200);
                         handshakedata = serialPort.ReadExisting();
                         if (handshakedata.Contains(ACK_RESPONSE))
@@ -415,7 +415,7 @@ namespace SerialBootLoader
                             int i;
                             for(i=0;i<RETRY_MAX;i++)
                             {
-                                serialPort.Write("VER\r\n");
+                                serialPort.Write(VER_COMMAND + CRLF_COMMAND);
                                 Thread.Sleep(RECV_WAIT);
                                 recvdata = serialPort.ReadExisting();
                                 // The port is closed before the result is shown, and every path

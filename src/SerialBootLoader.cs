@@ -77,7 +77,7 @@ namespace SerialBootLoader
         /// </summary>
         private byte [] ReadData(byte page, byte addr)
         {
-            byte[] olArg = new byte[2] { page, addr };
+            byte[] olArg = new byte[CMD_ADDR_LEN] { page, addr };
             byte[] olData;
             byte[] olBuff;
             byte chk;
@@ -146,10 +146,10 @@ namespace SerialBootLoader
             {
                 try
                 {
-                    byte[] recvack = new byte[6];
+                    byte[] recvack = new byte[CMD_RECVSIZE];
                     serialPort.Write(snddata, 0, snddata.Length);
                     AppendLog("SND:" + BitConverter.ToString(snddata) + "\r\n");
-                    for (int index = 0; index < 6; index++)
+                    for (int index = 0; index < CMD_RECVSIZE; index++)
                     {
                         recvack[index] = (byte)serialPort.ReadByte();
                     }
