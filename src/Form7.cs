@@ -174,7 +174,7 @@ namespace SerialBootLoader
                     StopBootLoader();
                     return;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // While the watchdog is not armed, nothing else gives the buttons and the
                     // port back.
@@ -241,7 +241,7 @@ namespace SerialBootLoader
 
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }

@@ -191,7 +191,7 @@ namespace SerialBootLoader
                 iarg[index + CMD_ADDR_LEN] = data[i];
                 index++;
                 // Runs from 0 to just under 100. For a 100-byte file the last value is 99.
-                progress = (double)((double)i / (double)data.Length * 100);
+                progress = (double)i / data.Length * 100;
                 if (isCancel) throw new Exception();
 
                 // 書き込み後に読み出して内容を照合する
@@ -241,11 +241,11 @@ namespace SerialBootLoader
 
         public void SendLoadCMD()
         {
-            byte[] arg = new byte[] { 0xF8 };
-            // A plain-text command. The sleep gives the unit 1 s before the raw bootloader byte.
+            // A plain-text command, whose ACK is read and not checked. The sleep gives the unit
+            // 1 s before the raw bootloader byte.
             serialPort.Write("LOAD\r\n");
             Thread.Sleep(200);
-            var getack = (serialPort.ReadExisting() == "ACK\r\n");
+            serialPort.ReadExisting();
             Thread.Sleep(1000);
         }
         public void SendBootLoaderCMD()
