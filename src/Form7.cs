@@ -22,8 +22,8 @@ namespace SerialBootLoader
         /// treated as failed.
         /// </summary>
         private const int TIME_OUT = 10;
-        private static Task task1;
-        private static Task task2;
+        private static Task sendProcessTask;
+        private static Task progressBarTask;
         private TaskFactory taskFactory = new TaskFactory();
         private CancellationTokenSource sendProcessToken = new CancellationTokenSource();
         private CancellationTokenSource progressBarToken = new CancellationTokenSource();
@@ -90,15 +90,15 @@ namespace SerialBootLoader
         }
 
         /// <summary>
-        /// task1 runs the update sequence and task2 polls sbl.progress onto the bar. Both share sbl
-        /// and the isProcess and isLoadStart flags without locking.
+        /// sendProcessTask runs the update sequence and progressBarTask polls sbl.progress onto the
+        /// bar. Both share sbl and the isProcess and isLoadStart flags without locking.
         /// </summary>
         private void LoadImage()
         {
             StartBootLoader();
 
             //非同期に実行する
-            task1 = taskFactory.StartNew(() =>
+            sendProcessTask = taskFactory.StartNew(() =>
             {
                 try
                 {
@@ -128,7 +128,8 @@ namespace SerialBootLoader
                         StopBootLoader();
                         return;
                     }
-                    // From here the watchdog in task2 is armed and the form refuses to close.
+                    // From here the watchdog in progressBarTask is armed and the form refuses to
+                    // close.
                     isLoadStart = true;
                     // The order is fixed: the LOAD text command, then the raw bootloader byte,
                     // then the framed REBOOT, HANDSHAKE, block writes and ENABLE.
@@ -184,7 +185,7 @@ namespace SerialBootLoader
             }, sendProcessToken.Token);
 
 
-            task2 = taskFactory.StartNew(() =>
+            progressBarTask = taskFactory.StartNew(() =>
             {
                 try
                 {
